@@ -113,16 +113,6 @@ namespace ClaudeSpeak
             }
         }
 
-        // The first tab is one of two hosts for the SAME single terminal: the
-        // classic control (in XAML) when a session Claude exists, else an empty
-        // tab that runs the same web UI with the session drawer open.
-        private WebView2 ActiveTermView()
-        {
-            var sel = _bottomTabs?.SelectedItem as TabItem;
-            if (sel?.Tag is TermInfo extra) return extra.View;    // an extra terminal tab
-            if (!HasSessionTabs() && _emptyReady) return _emptyView;
-            return termWeb;                                       // the "claude" tab
-        }
         private bool HasSessionTabs()
         {
             foreach (object o in _bottomTabs.Items)
@@ -151,6 +141,7 @@ namespace ClaudeSpeak
             }
             catch { }
         }
+        // ---------- first-run empty state ----------
         private void OnEmptyViewMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             try
@@ -179,26 +170,7 @@ namespace ClaudeSpeak
             catch { }
         }
 
-        private Action<string> ActiveTermWrite()
-        {
-            var sel = _bottomTabs?.SelectedItem as TabItem;
-            var tag = sel?.Tag;
-            if (tag is TermInfo tiA) { _lastActiveWrite = s => tiA.Pty?.Write(s); return _lastActiveWrite; }
-            if (sel?.Tag as string == "claude") { _lastActiveWrite = s => _pty?.Write(s); return _lastActiveWrite; }
-            return _lastActiveWrite ?? (s => _pty?.Write(s));   // no tabs -> write to the last active terminal
-        }
 
-        private void MaybeStartPty()
-        {
-            if (_pty != null || _termCols <= 0) return;
-            if (_cfgReceived) { StartPty(_termCols, _termRows); return; }
-            if (_startFallbackScheduled) return;
-            _startFallbackScheduled = true;
-            // Failsafe: if the terminal tab never reports settings, start anyway.
-            var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
-            t.Tick += (s, e) => { t.Stop(); if (_pty == null && _termCols > 0) StartPty(_termCols, _termRows); };
-            t.Start();
-        }
 
         // ── Session resume helpers ──────────────────────────────────────────────────
         /// <summary>Path of this terminal's hook state file, or "" when scoped mode is inactive.</summary>
@@ -244,50 +216,6 @@ namespace ClaudeSpeak
             catch { return ""; }
         }
 
-        /// <summary>Every assistant message in the session's full transcript, oldest
-        /// first, capped at the most recent <paramref name="max"/>. Each entry carries
-        /// its own timestamp (unix ms) or log-line index as a fallback ordering key.</summary>
-        private static List<(string text, long ord)> AllAssistantMessages(string sid, int max = 60)
-        {
-            var res = new List<(string, long)>();
-            try
-            {
-                string path = ResolveTranscript("", sid);     // no usable hook path on a resume -> find it
-                if (string.IsNullOrEmpty(path) || !File.Exists(path)) return res;
-                long line = 0;
-                foreach (string raw in File.ReadLines(path))
-                {
-                    line++;
-                    if (string.IsNullOrWhiteSpace(raw)) continue;
-                    try
-                    {
-                        using var doc = JsonDocument.Parse(raw);
-                        var root = doc.RootElement;
-                        if (!root.TryGetProperty("message", out var msg) || msg.ValueKind != JsonValueKind.Object) continue;
-                        if (!msg.TryGetProperty("role", out var role) || role.GetString() != "assistant") continue;
-                        if (!msg.TryGetProperty("content", out var content) || content.ValueKind != JsonValueKind.Array) continue;
-                        var parts = new List<string>();
-                        foreach (var block in content.EnumerateArray())
-                        {
-                            if (block.ValueKind == JsonValueKind.Object && block.TryGetProperty("type", out var bt)
-                                && bt.GetString() == "text" && block.TryGetProperty("text", out var txt))
-                            {
-                                string t = txt.GetString() ?? ""; if (!string.IsNullOrWhiteSpace(t)) parts.Add(t);
-                            }
-                        }
-                        if (parts.Count == 0) continue;   // no text blocks (e.g. tool_use only)
-                        long ord = line;
-                        if (root.TryGetProperty("timestamp", out var ts) && ts.ValueKind == JsonValueKind.String
-                            && DateTimeOffset.TryParse(ts.GetString(), out var dto)) ord = dto.ToUnixTimeMilliseconds();
-                        res.Add((string.Join("\n", parts), ord));
-                    }
-                    catch { }
-                }
-            }
-            catch { }
-            if (res.Count > max) res = res.GetRange(res.Count - max, max);
-            return res;
-        }
 
         /// <summary>On a RESUME, seed the hook with the current last reply and its
         /// sanitised form so the first time it fires it never re-SPEAKS a reply from
@@ -321,10 +249,6 @@ namespace ClaudeSpeak
             return "manual";
         }
 
-        // ── Hook dirs + command building ────────────────────────────────────────────
-        public System.Nullable<int> HostFontPx { get; set; }
-        /// <summary>True when hosted in Visual Studio.</summary>
-        public bool IsVisualStudioHost { get; set; }
         /// <summary>Set by the host to open a file path in its own editor.</summary>
         public Action<string> OpenInHostEditor { get; set; }
 
@@ -340,60 +264,12 @@ namespace ClaudeSpeak
             return fast.Length > 0 ? fast.ToString() : "host";
         }
 
-        /// <summary>Builds this host's own SCOPED copy of the stop hook -- its state/flag live
-        /// under a per-host directory -- plus its --settings file wiring the Stop, PostToolUse
-        /// and PermissionRequest (AskUserQuestion) hook events to it.</summary>
-        private void EnsureScopedHook()
-        {
-            try
-            {
-                string dir = Path.Combine("C:\\ProgramData\\ClaudeSpeak", HostKey());
-                Directory.CreateDirectory(dir);
-                _hookStateDir = dir;
-                _flagFilePath = Path.Combine(dir, "play_intermediate.flag");
-                WriteFlagFile();   // seed from the current settings before launch
-                // The hook events are written unconditionally; the flag file decides what actually speaks.
-                string text = HookScript
-                    .Replace("__QUEUEDIR__", _queueDir.Replace("'", "''"))
-                    .Replace("__STATEDIR__", dir.Replace("'", "''"))
-                    .Replace("__FLAGFILE__", _flagFilePath.Replace("'", "''"));
-                string hookPath = Path.Combine(dir, "speak-hook.ps1");
-                File.WriteAllText(hookPath, text, new UTF8Encoding(false));
 
-                string cmdPrefix = "powershell -NoProfile -ExecutionPolicy Bypass -File \"" + hookPath + "\"";
-                string stopCmd    = cmdPrefix + " -Kind final";
-                string postCmd    = cmdPrefix + " -Kind post";
-                string askCmd     = cmdPrefix + " -Kind ask";   // hears Claude's AskUserQuestion prompts
-                string settings = JsonSerializer.Serialize(new
-                {
-                    hooks = new
-                    {
-                        Stop            = new[] { new { hooks = new[] { new { type = "command", command = stopCmd } } } },
-                        PostToolUse     = new[] { new { hooks = new[] { new { type = "command", command = postCmd } } } },
-                        PermissionRequest = new[] { new { matcher = "AskUserQuestion", hooks = new[] { new { type = "command", command = askCmd } } } }
-                    }
-                }, new JsonSerializerOptions { WriteIndented = true });
-                string settingsPath = Path.Combine(dir, "claude-settings.json");
-                File.WriteAllText(settingsPath, settings, new UTF8Encoding(false));
-                _claudeSettingsPath = settingsPath;
-            }
-            catch { _claudeSettingsPath = null; }   // fall back to the legacy global setup at launch
-        }
 
-        /// <summary>Rewrites this host's hook flag file: one digit each for intermediate
-        /// messages, code and files.</summary>
-        private void WriteFlagFile()
-        {
-            try
-            {
-                if (_flagFilePath != null)
-                    File.WriteAllText(_flagFilePath, (_cfgPlayIntermediate ? "1" : "0") + (_cfgDisplayCode ? "1" : "0") + (_cfgDisplayFiles ? "1" : "0"), new UTF8Encoding(false));
-            }
-            catch { }
-        }
-
-        /// <summary>The claude command line with its resume/continue, permission, model and
-        /// settings switches.</summary>
+        // CLI fragment shared by claude and powershell+claude terminal types. preferResumeId
+        // (or _forceResumeMain, set by RelaunchMain) resumes this session's own id whenever one
+        // exists; otherwise the auto-load setting adds --continue (most recent).
+        // --settings points at our per-host claude-settings.json so the hooks fire.
         private string BuildClaudeInvocation(bool preferResumeId = false)
         {
             string inv = "";
@@ -437,72 +313,11 @@ namespace ClaudeSpeak
             _forceResumeMain = false;
         }
 
-        /// <summary>Same restart for a SESSION TAB: kill its PTY and start a fresh one resuming
-        /// its own session with the tab's new terminal type.</summary>
-        private void RelaunchExtra(TermInfo info)
-        {
-            if (info == null || string.IsNullOrEmpty(info.SessionId)) return;
-            try { info.Pty?.Dispose(); } catch { }
-            info.Pty = null;
-            info.ResumeId = info.SessionId;
-            info.View.CoreWebView2?.ExecuteScriptAsync("window.termReset && window.termReset()");
-            StartExtraPty(info);
-        }
 
-        // ── Claude Code update tab ───────────────────────────────────────────
-        // Every session tab is closed before updating; a single Update tab runs the update and the
-        // closed sessions are reopened when it finishes. A failure offers a Retry instead.
-        /// <summary>Arms then performs a Claude Code update. Distinguishes the install type (native vs
-        /// npm vs winget, via `where claude`) and handles a MIX of them -- for the mixed case it can
-        /// migrate everything to one native install.</summary>
-        private void BeginClaudeUpdateUI()
-        {
-            if (_updateTab != null) { _bottomTabs.SelectedItem = FindUpdateTabItem(); return; }
-            var (kind, found) = DetectClaudeInstall();
-            string cmd;
-            if (kind == "native" || kind == "unknown")
-            {
-                if (MessageBox.Show("Updating Claude Code will close all open sessions. They will reopen automatically when the update finishes.\r\n\r\nContinue?",
-                    "Update Claude Code", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-                cmd = WrapCmdUpdate("claude update");
-            }
-            else if (kind == "conflict")
-            {
-                string joined = string.Join("\r\n   ", found);
-                if (MessageBox.Show("More than one Claude Code install is on this machine:\r\n\r\n   " + joined +
-                    "\r\n\r\nMultiple installs let the package-manager copy win PATH, which keeps the \"update available\" banner stuck. Resolve to a single auto-updating native install (the others are removed)?\r\n\r\nAll open sessions will close and reopen when this finishes.",
-                    "Resolve Claude Code install", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-                cmd = PsCommand(BuildNativeMigration());
-            }
-            else
-            {   // a single non-native install: winget or npm
-                string pm = kind == "winget" ? "WinGet" : "npm";
-                string pmCmd = kind == "winget" ? "winget upgrade --id Anthropic.ClaudeCode --silent --accept-source-agreements --accept-package-agreements" : "npm install -g @anthropic-ai/claude-code@latest";
-                var choice = MessageBox.Show(
-                    "Claude Code is installed via " + pm + ", which does not auto-update and can lag behind Claude's own release channel -- that is why the \"update available\" banner keeps showing.\r\n\r\nAll open sessions will close and reopen when this finishes.\r\n\r\nYes  =  Switch to the auto-updating native install (recommended; removes the " + pm + " copy, keeps your settings).\r\nNo  =  Update via " + pm + " anyway.\r\nCancel  =  Do nothing.",
-                    "Update Claude Code", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
-                if (choice == MessageBoxResult.Cancel) return;
-                cmd = choice == MessageBoxResult.Yes ? PsCommand(BuildNativeMigration()) : WrapCmdUpdate(pmCmd);
-            }
-            _updatePtyCommand = cmd;
-            _updateReopen.Clear();
-            if (!_mainTabClosed && !string.IsNullOrEmpty(_sessionId)) _updateReopen.Add((StripClaudePrefix(_mainTermName), _sessionId));
-            foreach (var t in _extraTerms) if (!string.IsNullOrEmpty(t.SessionId)) _updateReopen.Add((t.Name, t.SessionId));
-            CloseAllExtraTerms();
-            CloseMainTab();
-            StartUpdateTab();
-        }
-        // Runs the command in cmd.exe and echoes the exit marker with its errorlevel afterwards.
-        private static string WrapCmdUpdate(string inner)
-            => "cmd.exe /v:on /k \"" + inner + " & echo __CSPK_UPD_EXIT__:!errorlevel!\"";
-        // Runs a PowerShell script in a PowerShell that stays open; the script prints the exit marker itself.
-        private static string PsCommand(string script)
-            => "powershell.exe -NoProfile -ExecutionPolicy Bypass -NoExit -Command \"" + script + "\"";
-        /// <summary>Installs the native (auto-updating) Claude Code and, once it is on disk, removes
-        /// the winget/npm copies so `claude` resolves to it; ends by printing the exit marker.</summary>
-        private static string BuildNativeMigration()
-            => @"$ErrorActionPreference='Continue'; $n=Join-Path $env:USERPROFILE '.local\bin\claude.exe'; Write-Host 'Installing the native (auto-updating) Claude Code...'; try { irm https://claude.ai/install.ps1 | iex } catch { Write-Host ('Native install failed: ' + $_.Exception.Message) }; if (Test-Path $n) { Write-Host 'Removing the old package-manager copy so it stops winning PATH...'; if (Get-Command winget -ErrorAction SilentlyContinue) { try { winget uninstall --id Anthropic.ClaudeCode --silent --accept-source-agreements 2>$null | Out-Null } catch {} }; if (Get-Command npm -ErrorAction SilentlyContinue) { try { npm uninstall -g @anthropic-ai/claude-code 2>$null | Out-Null } catch {} }; $env:PATH=[Environment]::GetEnvironmentVariable('PATH','User')+';'+[Environment]::GetEnvironmentVariable('PATH','Machine'); $src=(Get-Command claude -ErrorAction SilentlyContinue).Source; Write-Host ('Done. claude now resolves to: ' + $src); $c=0 } else { Write-Host 'The native install did not complete; your existing install is unchanged.'; $c=1 }; Write-Host ('__CSPK_UPD_EXIT__:' + $c)";
-        /// <summary>Decides native / winget / npm / mixed / unknown from `where claude`.</summary>
+        // How is the claude on PATH installed? Reads `where claude` so it detects WinGet/npm
+        // wherever they landed (path-based, not assumed). "native" = already our build.
+        // "conflict" = more than one manager, where `claude update` is package-manager aware
+        // and fails.
         private static (string kind, List<string> found) DetectClaudeInstall()
         {
             var found = new List<string>();
@@ -541,27 +356,7 @@ namespace ClaudeSpeak
             return ("unknown", found);
         }
 
-        private TabItem FindUpdateTabItem()
-        {
-            foreach (var o in _bottomTabs.Items)
-            {
-                if (o is TabItem ti && ti.Tag is TermInfo info && info.IsUpdate) return ti;
-            }
-            return null;
-        }
 
-        private void StartUpdateTab()
-        {
-            var view = new WebView2 { CreationProperties = MakeWebViewProps() };
-            var info = new TermInfo { View = view, Name = "Claude Update", IsUpdate = true };
-            _updateTab = info;
-            var tab = new TabItem { Content = view, Tag = info };
-            tab.Header = MakeTabHeader("Claude Update");
-            _bottomTabs.Items.Add(tab);
-            _bottomTabs.SelectedItem = tab;
-            UpdateEmptyState();
-            _ = InitExtraTerminalAsync(info);
-        }
 
         /// <summary>Spawns the update command (`claude update`, a package-manager update or the
         /// native migration) in the update tab's own ConPTY session, streaming live output to the
@@ -606,7 +401,9 @@ namespace ClaudeSpeak
             catch { }
         }
 
-        /// <summary>Runs on the UI thread once the update PTY emits the exit marker.</summary>
+        // exit handler (UI thread), fired once the marker + exit code are parsed off the
+        // captured output. On success, completes cleanly; on failure offers Retry, which
+        // restarts the same updater command in the same tab; Cancel completes (the tab closes).
         private void OnUpdateFinished(int exit, string message)
         {
             // -1978335189 == 0x8A15002B, the exit code `winget upgrade` returns when there is

@@ -39,7 +39,6 @@ namespace ClaudeSpeak
         private bool _termXtermFocused = false;
         private bool _resumeWorking = false;
         private bool _resumeAnyNonManual = false;
-        private WebView2 _resumeLastView = null;
         // Pending recheck after an auto-resume was finalised; stored as a field so a retry
         // overwrites (not stacks with) a pending one.
         private DispatcherTimer _resumeFinalizeTimer = null;
@@ -245,7 +244,6 @@ exit 0
         private bool _mainTabClosed;
         private bool _sttRecording;
         private ConPtySession _sttActivePty;
-        private WebView2 _sttActiveView;
         private DispatcherTimer _sttPollTimer;
         private int _sttEmptyPolls;
         private int _sttStablePolls;
@@ -258,25 +256,11 @@ exit 0
             }
         }
 
-        // Cache-bust query string from the file's last-write time; empty when it can't be read.
-        private static string CacheBust(string path)
-        {
-            try { return "?v=" + System.IO.File.GetLastWriteTimeUtc(path).Ticks.ToString(); }
-            catch { return ""; }
-        }
 
-        // WebView2 creation properties with the per-host user data dir (resolved on first use).
-        private CoreWebView2CreationProperties MakeWebViewProps()
-        {
-            if (string.IsNullOrEmpty(_webViewUdf))
-                _webViewUdf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClaudeSpeak", "WebView2", HostKey());
-            try { Directory.CreateDirectory(_webViewUdf); } catch { }
-            return new CoreWebView2CreationProperties { UserDataFolder = _webViewUdf, AdditionalBrowserArguments = "--autoplay-policy=no-user-gesture-required" };
-        }
 
         // Initializes the WebView2 with up to 5 attempts; from the second failure on, each retry
         // uses a fresh timestamped per-host data dir.
-        private async System.Threading.Tasks.Task EnsureWebViewAsync(Microsoft.Web.WebView2.Wpf.WebView2 wv)
+        private async System.Threading.Tasks.Task EnsureWebViewAsync(Microsoft.Web.WebView2.Wpf.WebView2CompositionControl wv)
         {
             Exception last = null;
             for (int attempt = 0; attempt < 5; attempt++)
@@ -306,9 +290,6 @@ exit 0
             if (last != null) throw last;
         }
 
-        private readonly WebView2 web = new WebView2();
-        private readonly WebView2 termWeb = new WebView2();
-        private readonly WebView2 _emptyView = new WebView2();
         private readonly List<TermInfo> _extraTerms = new List<TermInfo>();
         private readonly Queue<ResumeReq> _resumeQueue = new Queue<ResumeReq>();
         private string _resumeLastOpt = "manual"; // O option of the most recent Resume/Resume all (persisted)
@@ -372,86 +353,6 @@ exit 0
         private readonly List<string[]> _histBuffer = new List<string[]>();
         private readonly Queue<TermInfo> _pendingInstances = new Queue<TermInfo>();
 
-        public ClaudeSpeakControl()
-        {
-            // Make the user-local bin dir resolvable for child processes.
-            try
-            {
-                string localBin = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "bin");
-                string path = Environment.GetEnvironmentVariable("PATH") ?? "";
-                if (!path.ToLowerInvariant().Contains(localBin.ToLowerInvariant()))
-                    Environment.SetEnvironmentVariable("PATH", localBin + ";" + path);
-            }
-            catch { }
-
-            web.CreationProperties = MakeWebViewProps();
-            termWeb.CreationProperties = MakeWebViewProps();
-            _emptyView.CreationProperties = MakeWebViewProps();
-            LoadMutedSessions();
-            LoadSessSettings();
-
-            var root = new Grid();
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 120 });
-            root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1.3, GridUnitType.Star), MinHeight = 120 });
-
-            var topPane = new Grid();
-            Grid.SetColumn(web, 0);
-            topPane.Children.Add(web);
-            Grid.SetRow(topPane, 0);
-
-            var splitter = new GridSplitter
-            {
-                Height = 5,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Center,
-                Background = new SolidColorBrush(Color.FromRgb(60, 60, 60)),
-                ResizeBehavior = GridResizeBehavior.PreviousAndNext,
-                Focusable = false
-            };
-            Grid.SetRow(splitter, 1);
-
-            _bottomTabs = new TabControl { Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
-            StyleBottomTabs(_bottomTabs);
-            TextBlock badge;
-            object mainHeader = MakeTerminalHeader(_mainTermName,
-                () => _sessionId,
-                () => _mainMuted,
-                v => _mainMuted = v,
-                () => CloseMainTab(),
-                out badge,
-                () =>
-                {
-                    _bottomTabs.SelectedIndex = 0;
-                    OpenSessionSettings(termWeb, _sessionId, true, null, GearLeftOffset(_mainGearBlock), false, "");
-                },
-                nb => _mainNameBlock = nb,
-                gb => _mainGearBlock = gb);
-            _mainBadge = badge;
-            var mainTab = new TabItem { Header = mainHeader, Content = termWeb, Tag = "claude" };
-            _bottomTabs.Items.Add(mainTab);
-            _bottomTabs.SelectionChanged += OnBottomTabChanged;
-            _bottomTabs.Loaded += (s, e) => InsertBottomBarButtons();
-            Grid.SetRow(_bottomTabs, 2);
-
-            Grid.SetRow(_emptyView, 2);
-            _emptyView.Margin = new Thickness(0, 34, 0, 0);
-            _emptyView.Visibility = Visibility.Collapsed;
-
-            root.Children.Add(topPane);
-            root.Children.Add(splitter);
-            root.Children.Add(_bottomTabs);
-            root.Children.Add(_emptyView);
-            Content = root;
-
-            InitEmptyViewAsync();
-            Loaded += (s, e) => OnLoadedAsync();
-            IsVisibleChanged += (s, e) =>
-            {
-                if (IsVisualStudioHost)
-                    SetWebViewsVisible((bool)e.NewValue);
-            };
-        }
 
         /// <summary>Shows or hides every embedded web view; the empty view only while no session tab exists.</summary>
         public void SetWebViewsVisible(bool visible)

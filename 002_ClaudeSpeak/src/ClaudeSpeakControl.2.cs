@@ -450,72 +450,13 @@ namespace ClaudeSpeak
             catch { }
         }
 
-        void OnFileTabMessage(string path, CoreWebView2WebMessageReceivedEventArgs e)
-        {
-            try
-            {
-                string s = e.TryGetWebMessageAsString();
-                if (string.IsNullOrWhiteSpace(s)) return;
-                using var doc = System.Text.Json.JsonDocument.Parse(s);
-                var root = doc.RootElement;
-                if (!root.TryGetProperty("type", out var te)) return;
-                if (te.GetString() == "save")
-                {
-                    string content = root.TryGetProperty("content", out var ce) ? ce.GetString() : null;
-                    if (content != null)
-                    {
-                        try { File.WriteAllText(path, content); }
-                        catch { }
-                    }
-                }
-            }
-            catch { }
-        }
 
-        static string LangFromExt(string path)
-        {
-            switch (Path.GetExtension(path).TrimStart('.').ToLowerInvariant())
-            {
-                case "cs": return "csharp";
-                case "vb": return "vb";
-                case "js": return "javascript";
-                case "ts": return "typescript";
-                case "json": return "json";
-                case "html": case "aspx": case "ascx": case "htm": return "html";
-                case "css": return "css";
-                case "vsct": case "xml": case "config": case "csproj": case "vbproj": return "xml";
-                case "psm1": case "ps1": return "powershell";
-                case "py": return "python";
-                case "sql": return "sql";
-                case "md": return "markdown";
-                case "sh": return "shell";
-                default: return "plaintext";
-            }
-        }
 
-        static bool IsImageFile(string path)
-        {
-            string ext = Path.GetExtension(path).ToLowerInvariant();
-            return ext == ".png" || ext == ".jpg" || ext == ".jpeg" || ext == ".gif" || ext == ".bmp" || ext == ".webp" || ext == ".svg" || ext == ".ico";
-        }
 
-        static string ImageMime(string path)
-        {
-            switch (Path.GetExtension(path).ToLowerInvariant())
-            {
-                case ".png": return "image/png";
-                case ".jpg": case ".jpeg": return "image/jpeg";
-                case ".gif": return "image/gif";
-                case ".bmp": return "image/bmp";
-                case ".webp": return "image/webp";
-                case ".svg": return "image/svg+xml";
-                case ".ico": return "image/x-icon";
-                default: return "application/octet-stream";
-            }
-        }
 
-        // The terminal WebView whose tab is currently selected (drives font/caret
-        // settings + shortcuts).
+        // The first tab is one of two hosts for the SAME single terminal: the
+        // classic control (in XAML) when a session Claude exists, else an empty
+        // tab that runs the same web UI with the session drawer open.
         WebView2CompositionControl ActiveTermView()
         {
             var ti = ((_bottomTabs?.SelectedItem as TabItem)?.Tag) as TermInfo;
@@ -524,25 +465,7 @@ namespace ClaudeSpeak
             return termWeb;
         }
 
-        bool HasSessionTabs()
-        {
-            foreach (var it in _bottomTabs.Items)
-                if (it is TabItem t && ((t.Tag as string) == "claude" || t.Tag is TermInfo)) return true;
-            return false;
-        }
 
-        void UpdateEmptyState() { RunOnUi(() => { try { _emptyView.Visibility = HasSessionTabs() ? Visibility.Collapsed : Visibility.Visible; } catch { } }); }
 
-        async Task InitEmptyViewAsync()
-        {
-            try
-            {
-                await _emptyView.EnsureCoreWebView2Async();
-                _emptyView.CoreWebView2.WebMessageReceived += OnEmptyViewMessage;
-                var termHtml = Path.Combine(BaseDir, "web", "term.html");
-                _emptyView.CoreWebView2.Navigate(new Uri(termHtml).AbsoluteUri + CacheBust(termHtml));
-            }
-            catch { }
-        }
     }
 }

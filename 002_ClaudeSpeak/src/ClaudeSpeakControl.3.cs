@@ -537,14 +537,6 @@ namespace ClaudeSpeak
             PushActiveSession();
         }
 
-        private void RemoveHistory(string sid, string id)
-        {
-            if (string.IsNullOrEmpty(sid)) sid = _sessionId;
-            if (string.IsNullOrEmpty(sid)) return;
-            string f = HistoryFile(sid);
-            var h = ReadHist(f); h.RemoveAll(e => e.id == id); WriteHist(f, h);
-            PushHistory();
-        }
 
         private void ClearHistory(string sid, string dir)
         {
@@ -598,15 +590,5 @@ namespace ClaudeSpeak
             RunOnUi(() => { if (web.CoreWebView2 != null) { web.CoreWebView2.ExecuteScriptAsync("window.loadHistoryData && window.loadHistoryData(" + json + ")"); PushActiveSession(); } });
         }
 
-        private static string SafeRead(string path)
-        {
-            for (int i = 0; i < 10; i++)
-            {
-                try { using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) using (var sr = new StreamReader(fs)) return sr.ReadToEnd().Trim(); }
-                catch (IOException) { System.Threading.Thread.Sleep(30); }
-                catch { return ""; }
-            }
-            return "";
-        }
     }
 }

@@ -158,14 +158,14 @@ namespace ClaudeSpeak {
                         using var doc = JsonDocument.Parse(line);
                         var r = doc.RootElement;
                         string? type = r.TryGetProperty("type", out var tp) ? tp.GetString() : null;
-                        if (type == "summary" && r.TryGetProperty("summary", out var sm)) { var s = sm.GetString(); if (!string.IsNullOrWhiteSpace(s)) return H(s); }
+                        if (type == "summary" && r.TryGetProperty("summary", out var sm)) { var s = sm.GetString(); if (!string.IsNullOrWhiteSpace(s)) return ClipOneLine(s); }
                         if (firstUser == "" && type == "user" && r.TryGetProperty("message", out var msg)) {
                             string? text = null;
                             if (msg.TryGetProperty("content", out var c)) {
                                 if (c.ValueKind == JsonValueKind.String) text = c.GetString();
                                 else if (c.ValueKind == JsonValueKind.Array) foreach (var block in c.EnumerateArray()) { if (block.TryGetProperty("type", out var bt) && bt.GetString() == "text" && block.TryGetProperty("text", out var t)) { text = t.GetString(); break; } }
                             }
-                            if (!string.IsNullOrWhiteSpace(text) && !text.StartsWith("<")) firstUser = H(text);
+                            if (!string.IsNullOrWhiteSpace(text) && !text.StartsWith("<")) firstUser = ClipOneLine(text);
                         }
                     } catch { }
                 }
@@ -208,7 +208,7 @@ namespace ClaudeSpeak {
             string ai = SessionAiTitle(workDir, sid);
             if (!string.IsNullOrWhiteSpace(ai)) return ai;
             try {
-                string live = RunOnUi(() => LoadedSessions().FirstOrDefault(l => string.Equals(l.Sid, sid, StringComparison.OrdinalIgnoreCase)).Name);
+                string live = RunOnUi(() => LoadedSessions().FirstOrDefault(l => string.Equals(l.sid, sid, StringComparison.OrdinalIgnoreCase)).name);
                 if (!string.IsNullOrWhiteSpace(live)) return live;
             } catch { }
             return ledgerName;
@@ -297,7 +297,7 @@ namespace ClaudeSpeak {
             var resume=EnumResumeSessions(folder).Where(e=>!ledgerSids.Contains(e.sid)).ToList();
             var recent=LoadRecentFolders();
             if(!recent.Any(d=>string.Equals(d,folder,StringComparison.OrdinalIgnoreCase)))recent.Insert(0,folder);
-            var loaded=RunOnUi(()=>LoadedSessions().Select(s=>s.Sid).ToList());
+            var loaded=RunOnUi(()=>LoadedSessions().Select(s=>s.sid).ToList());
             var payload=JsonSerializer.Serialize(new{folder=folder,folders=recent,
                 loaded=loaded,
                 ledger=ledger.Select(e=>{long msx=LastUsedMs(e.workDir,e.sid);var tk=UsageFor(e.workDir,e.sid,false);return new{sid=e.sid,name=SessDisplayName(e.sid,e.name,e.workDir),workDir=e.workDir,tag=FolderTag(e.workDir),dir=ShortDir(e.workDir),model=ResolveModel(e.workDir,e.sid),ts=msx,sz=TranscriptBytes(e.workDir,e.sid),inT=tk.inTok,outT=tk.outTok};}).ToList(),
@@ -352,13 +352,8 @@ namespace ClaudeSpeak {
                     if(!string.IsNullOrWhiteSpace(osid)){
                         string onm=string.IsNullOrWhiteSpace(oname)?"Session":oname;
                         RunOnUi(()=>{
-                            var tab=_tabs.FirstOrDefault(x=>x.Session!=null&&string.Equals(x.Session.PinnedSid,osid,StringComparison.OrdinalIgnoreCase));
-                            if(tab==null){
-                                SaveActiveTabLayout();
-                                CreateTab(osid,onm,odir);
-                            } else {_activeTabId=tab.Id;}
-                            RebuildTabsUi();
-                            LoadActiveTabLayout();
+                            if(IsSessionLoaded(osid)) SelectSessionTab(osid);
+                            else AddTerminalTab(onm,osid,odir);
                         });
                     }}
                     return true;

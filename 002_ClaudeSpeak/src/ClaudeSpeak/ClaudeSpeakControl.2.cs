@@ -444,7 +444,7 @@ namespace ClaudeSpeak
             try { json = await _sttActiveView.CoreWebView2.ExecuteScriptAsync("window.termScrapeInput && window.termScrapeInput()"); }
             catch { return; }
             string text = null;
-            try { text = JsonSerializer.Deserialize<string>(json); } catch { }
+            try { text = ScrapeTranscription(StripAnsi(JsonSerializer.Deserialize<string>(json))); } catch { }
             if (string.IsNullOrWhiteSpace(text))
             {
                 // Box emptied after text was mirrored: treat it as the user sending it.

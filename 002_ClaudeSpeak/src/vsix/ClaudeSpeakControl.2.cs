@@ -20,18 +20,7 @@ namespace ClaudeSpeak
     /// </summary>
     public partial class ClaudeSpeakControl : UserControl
     {
-        private async System.Threading.Tasks.Task SpeakAsync(string text, string session = null)
-        {
-            _lastSpoken = text;
-            if (web.CoreWebView2 == null) return;
-            string v = VoiceFor(session);
-            string js = "window.speakText(" + JsonSerializer.Serialize(text) + "," + JsonSerializer.Serialize(session ?? "") + "," + JsonSerializer.Serialize(SessionName(session)) + "," + JsonSerializer.Serialize(v ?? "") + "," + (ShouldPrefixName(session) ? "true" : "false") + ")";
-            await web.CoreWebView2.ExecuteScriptAsync(js);
-        }
 
-        // The speaking session's own saved voice for the queue's {voice, text} item; "" when unset so the
-        // page's default voice is used.
-        private string VoiceFor(string sid) => string.IsNullOrEmpty(sid) || !_sessSettings.TryGetValue(sid, out var v) ? "" : v.voice;
 
         // Prefix the spoken turn with its session's name ONLY when several sessions load at once AND TWO
         // OR MORE of them speak with the same voice — so the user can tell those apart by ear. Unique
@@ -89,7 +78,7 @@ namespace ClaudeSpeak
                             break;
                         case "pasteImage":
                             { string d = r.TryGetProperty("dataUrl", out var du) ? du.GetString() : null;
-                              if (!string.IsNullOrEmpty(d)) RunOnUi(() => SaveImagePaste(d)); }
+                              if (!string.IsNullOrEmpty(d)) RunOnUi(() => SavePastedImage(d)); }
                             break;
                         case "restart": RunOnUi(RestartPty); break;
                         case "session":
@@ -106,7 +95,7 @@ namespace ClaudeSpeak
                                     foreach (var el in fv.EnumerateArray()) { string s = el.GetString(); if (!string.IsNullOrWhiteSpace(s)) sendFiles.Add(s); }
                                 if (string.IsNullOrWhiteSpace(text) && sendFiles.Count <= 0) break;
                                 if (!string.IsNullOrWhiteSpace(text)) AddHistory("sent", text, ActiveSessionId(), "");
-                                RunOnUi(() => SendTextAsync(text, interrupt, sendFiles));
+                                RunOnUi(() => SendPromptAsync(text, sendFiles, interrupt));
                             }
                             break;
                         case "login": RunOnUi(() => SendSlashCommandAsync("/login", true)); break;
@@ -278,7 +267,7 @@ namespace ClaudeSpeak
                         case "coderun":
                             {
                                 string rc = r.TryGetProperty("code", out var rcv) ? rcv.GetString() : null;
-                                if (!string.IsNullOrEmpty(rc)) RunOnUi(() => RunCodeInCodeTerm(rc));
+                                if (!string.IsNullOrEmpty(rc)) RunOnUi(() => RunCode(rc));
                                 break;
                             }
                         case "copy":

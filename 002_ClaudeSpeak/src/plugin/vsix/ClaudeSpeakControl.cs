@@ -16,30 +16,6 @@ namespace ClaudeSpeak
 {
     public partial class ClaudeSpeakControl : UserControl
     {
-        // ---------- first-run empty state ----------
-        void OnEmptyViewMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
-        {
-            try
-            {
-                string json = e.TryGetWebMessageAsString();
-                if (string.IsNullOrWhiteSpace(json)) return;
-                using (var doc = JsonDocument.Parse(json))
-                {
-                    var root = doc.RootElement;
-                    if (!root.TryGetProperty("type", out var t)) return;
-                    var type = t.GetString();
-                    if (type == "ready") { _emptyReady = true; RunOnUi(() => _emptyView.CoreWebView2?.ExecuteScriptAsync("window.showEmptyState && window.showEmptyState()")); return; }
-                    // the empty shell can surface existing sessions just like a main pane
-                    if (HandleSessionDrawerMsg(type, root)) return;
-                    switch (type)
-                    {
-                        case "newSession": HandleNewSession(root); break;
-                        case "pickFolder": RunOnUi(() => PickFolderForView(_emptyView, _cfgWorkDir)); break;
-                    }
-                }
-            }
-            catch { }
-        }
 
         // ---------- routing ----------
         Action<string> ActiveTermWrite()
@@ -69,42 +45,6 @@ namespace ClaudeSpeak
             t0.Start();
         }
 
-        // ---------- hook state (per-session intermediate response) ----------
-        string HookStatePath(string sid)
-        {
-            if (string.IsNullOrEmpty(_hookStateDir) || string.IsNullOrEmpty(sid)) return "";
-            return Path.Combine(_hookStateDir, "intermediate." + sid + ".state");
-        }
-        // Latest intermediate (message-level) response from the transcript, if any.
-        static string LastAssistantRaw(string sid)
-        {
-            try
-            {
-                var transcript = ResolveTranscript("", sid);
-                if (string.IsNullOrEmpty(transcript) || !File.Exists(transcript)) return "";
-                string last = "";
-                foreach (var line in File.ReadLines(transcript))
-                {
-                    if (string.IsNullOrWhiteSpace(line)) continue;
-                    try
-                    {
-                        using var doc = JsonDocument.Parse(line);
-                        var root = doc.RootElement;
-                        if (!root.TryGetProperty("message", out var msg) || msg.ValueKind != JsonValueKind.Object) continue;
-                        if (!msg.TryGetProperty("role", out var rl) || rl.GetString() != "assistant") continue;
-                        if (!msg.TryGetProperty("content", out var content) || content.ValueKind != JsonValueKind.Array) continue;
-                        var parts = new List<string>();
-                        foreach (var el in content.EnumerateArray())
-                            if (el.ValueKind == JsonValueKind.Object && el.TryGetProperty("type", out var ty) && ty.GetString() == "text"
-                                && el.TryGetProperty("text", out var tx)) { var v = tx.GetString() ?? ""; if (!string.IsNullOrWhiteSpace(v)) parts.Add(v); }
-                        if (parts.Count > 0) last = string.Join("\n", parts);
-                    }
-                    catch { }
-                }
-                return last;
-            }
-            catch { return ""; }
-        }
         // All assistant messages in the transcript, oldest-first, as (text, ms) pairs -- used to
         // backfill the transcript pane when a session is opened, so the initial display matches
         // the speaker instead of being empty until the next message.
@@ -144,47 +84,17 @@ namespace ClaudeSpeak
             if (list.Count > max) list = list.GetRange(list.Count - max, max);   // keep the most recent N
             return list;
         }
-        // The "re-resume prior topic" option (manual / pause / text), overridable per project.
-        string EffectiveResume(string sid)
-        {
-            if (!string.IsNullOrEmpty(sid) && _sessSettings.TryGetValue(sid, out var ov) && ov.claudeOverride && !string.IsNullOrEmpty(ov.resume)) return ov.resume;
-            if (!string.IsNullOrEmpty(_cfgSessionResume)) return _cfgSessionResume;
-            return "manual";
-        }
 
-        // On (re)open, prime state so we don't replay history: the intermediate-response hook
-        // state is seeded with the last assistant message, and the spoken-dedup set is seeded
-        // so only NEW messages are spoken.
-        void SeedResumeState(string sid)
-        {
-            if (string.IsNullOrEmpty(sid)) return;
-            try
-            {
-                var raw = LastAssistantRaw(sid);
-                if (string.IsNullOrEmpty(raw)) return;
-                var path = HookStatePath(sid);
-                if (!string.IsNullOrEmpty(path)) { Directory.CreateDirectory(_hookStateDir); File.WriteAllText(path, raw, new UTF8Encoding(false)); }
-                _lastSpokenNorm[sid] = NormSpoken(raw);
-            }
-            catch { }
-        }
 
-        // Key for the per-host hook dir: the host process name, letters and digits only.
-        static string HostKey()
-        {
-            string n; try { n = Process.GetCurrentProcess().ProcessName; } catch { n = "host"; }
-            var sb = new StringBuilder();
-            foreach (var c in n) if (char.IsLetterOrDigit(c)) sb.Append(c);
-            return sb.Length > 0 ? sb.ToString() : "host";
-        }
 
         // Host font size (px) passed in; null = inherit.
         public int? HostFontPx { get; set; }
         // Other host capabilities (e.g. opening a file in the IDE editor instead of VS Code).
         public bool IsVisualStudioHost { get; set; }
-        public Action<string> OpenInHostEditor { get; set; }
 
-        // Per-host hook dir + claude settings file (ProgramData\ClaudeSpeak\{hostKey}).
+        /// <summary>Builds this host's own SCOPED copy of the stop hook -- its state/flag live
+        /// under a per-host directory -- plus its --settings file wiring the Stop, PostToolUse
+        /// and PreToolUse (AskUserQuestion) hook events to it.</summary>
         void EnsureScopedHook()
         {
             try
@@ -209,7 +119,7 @@ namespace ClaudeSpeak
                     hooks = new
                     {
                         Stop              = new object[] { new { hooks = new object[] { new { type = "command", command = finalCmd } } } },
-                        UserPromptSubmit  = new object[] { new { hooks = new object[] { new { type = "command", command = postCmd  } } } },
+                        PostToolUse       = new object[] { new { hooks = new object[] { new { type = "command", command = postCmd  } } } },
                         PreToolUse        = new object[] { new {
                             matcher = "AskUserQuestion",
                             hooks   = new object[] { new { type = "command", command = askCmd } }
@@ -237,43 +147,8 @@ namespace ClaudeSpeak
             catch { }
         }
 
-        // CLI fragment shared by claude and powershell+claude terminal types. preferResumeId
-        // (or _forceResumeMain, set by RelaunchMain) resumes this session's own id whenever one
-        // exists; otherwise the auto-load setting adds --continue (most recent).
-        // --settings points at our per-host claude-settings.json so the hooks fire.
-        string BuildClaudeInvocation(bool preferResumeId = false)
-        {
-            string resumeFlags = "";
-            if ((preferResumeId || _forceResumeMain) && !string.IsNullOrEmpty(_sessionId))
-                resumeFlags = " --resume " + _sessionId;     // exact-session relaunch
-            else if (_cfgAutoLoad)
-                resumeFlags = " --continue";                 // most-recent fallback
-            var permFlag = _cfgSkipPerms ? " --dangerously-skip-permissions" : "";
-            var modelFlag = string.IsNullOrEmpty(_mainModelOverride) ? "" : " --model " + _mainModelOverride;
-            var settingsFlag = string.IsNullOrEmpty(_claudeSettingsPath) ? "" : " --settings " + _claudeSettingsPath;
-            return "claude" + resumeFlags + permFlag + modelFlag + settingsFlag;
-        }
 
-        string BuildClaudeCommand()
-        {
-            var inner = BuildClaudeInvocation();
-            var term = !string.IsNullOrEmpty(_mainTermOverride) ? _mainTermOverride : _cfgTermType;   // per-project override
-            return term == "powershell" ? "powershell.exe -NoExit -Command \"" + inner + "\""
-                                        : "cmd.exe /k \"" + inner + "\"";
-        }
 
-        // Kill and relaunch the main Claude PTY so a `/model` (or permission-mode) switch
-        // actually applies: Claude reads the model at startup and does NOT rebind a running process.
-        void RelaunchMain()
-        {
-            if (string.IsNullOrEmpty(_sessionId)) return;
-            try { _pty?.Dispose(); } catch { }
-            _pty = null;
-            _forceResumeMain = true;            // early-window guard: relaunch this exact session
-            termWeb.CoreWebView2?.ExecuteScriptAsync("window.termReset && window.termReset()");
-            if (_termCols > 0) StartPty(_termCols, _termRows);
-            _forceResumeMain = false;           // back to normal --continue
-        }
 
         // Extra-tab equivalent of RelaunchMain: same idea, scoped to one terminal tab and
         // its own ResumeId.
@@ -287,12 +162,12 @@ namespace ClaudeSpeak
             StartExtraPty(info);
         }
 
-        // ===== Self-diagnosing Claude update =====
-
-        // "Update Claude" tab-bar button: warn (both update paths restart the agent and close
-        // every open session), then detect how Claude was installed and pick the matching
-        // updater. Only one update tab at a time -- a second click just re-selects the running
-        // tab instead of stacking updaters against the same binary.
+        // ── Claude Code update tab ───────────────────────────────────────────
+        // Every session tab is closed before updating; a single Update tab runs the update and the
+        // closed sessions are reopened when it finishes. A failure offers a Retry instead.
+        /// <summary>Arms then performs a Claude Code update. Distinguishes the install type (native vs
+        /// npm vs winget, via `where claude`) and handles a MIX of them -- for the mixed case it can
+        /// migrate everything to one native install.</summary>
         void BeginClaudeUpdateUI()
         {
             if (_updateTab != null) { _bottomTabs.SelectedItem = FindUpdateTabItem(); return; }
@@ -369,45 +244,6 @@ namespace ClaudeSpeak
             "} else { Write-Host 'The native install did not complete; your existing install is unchanged.'; $c=1 }; " +
             "Write-Host ('__CSPK_UPD_EXIT__:' + $c)";
 
-        // How is the claude on PATH installed? Reads `where claude` so it detects WinGet/npm
-        // wherever they landed (path-based, not assumed). "native" = already our build.
-        // "conflict" = more than one manager, where `claude update` is package-manager aware
-        // and fails.
-        static (string, List<string>) DetectClaudeInstall()
-        {
-            var hits = new List<string>();
-            try
-            {
-                var psi = new ProcessStartInfo("cmd.exe", "/c where claude") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
-                using (var p = Process.Start(psi))
-                {
-                    if (p != null)
-                    {
-                        var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(5000);
-                        foreach (var raw in (o ?? "").Split('\n'))
-                        {
-                            var t = raw.Trim();
-                            if (t.Length == 0) continue;
-                            bool dup = false;
-                            foreach (var h in hits) if (string.Equals(h, t, StringComparison.OrdinalIgnoreCase)) { dup = true; break; }
-                            if (!dup) hits.Add(t);
-                        }
-                    }
-                }
-            }
-            catch { }
-            var set = new HashSet<string>();
-            foreach (var path in hits)
-            {
-                var l = path.ToLowerInvariant();
-                if (l.Contains(@"\.local\bin\")) set.Add("native");
-                else if (l.Contains(@"\microsoft\winget\")) set.Add("winget");
-                else if (l.Contains(@"\npm\") || l.Contains(@"\node_modules\")) set.Add("npm");
-            }
-            if (set.Count > 1) return ("conflict", hits);
-            foreach (var k in set) return (k, hits);   // exactly one
-            return ("unknown", hits);
-        }
 
         TabItem FindUpdateTabItem()
         {
@@ -432,86 +268,8 @@ namespace ClaudeSpeak
             InitExtraTerminalAsync(info);
         }
 
-        // Start the updater pty for the update tab, running the chosen update command; its
-        // output is watched for the exit marker.
-        void StartUpdatePty(TermInfo info)
-        {
-            if (info.Pty != null || info.Cols <= 0) return;
-            try
-            {
-                _updateOut.Clear();
-                _updateMarkerSeen = false;
-                var cmd = string.IsNullOrEmpty(_updatePtyCommand) ? WrapCmdUpdate("claude update") : _updatePtyCommand;
-                info.Pty = new ConPtySession();
-                info.Pty.Output += bytes => OnUpdatePtyOutput(info, bytes);
-                info.Pty.Start(cmd, ResolveCwd(), info.Cols, info.Rows);
-            }
-            catch (Exception ex) { WriteToView(info.View, Encoding.UTF8.GetBytes("\r\n[ClaudeSpeak] " + ex.Message + "\r\n")); }
-        }
 
-        void OnUpdatePtyOutput(TermInfo info, byte[] b)
-        {
-            WriteToView(info.View, b);   // stream the raw update output live, like any terminal
-            try
-            {
-                _updateOut.Append(Encoding.UTF8.GetString(b));
-                if (_updateMarkerSeen) return;
-                var full = _updateOut.ToString();
-                var idx = full.IndexOf(UpdateExitMarker, StringComparison.Ordinal);
-                if (idx < 0) return;
-                _updateMarkerSeen = true;
-                var m = System.Text.RegularExpressions.Regex.Match(full.Substring(idx + UpdateExitMarker.Length), @"-?\d+");
-                int exit = m.Success && int.TryParse(m.Value, out var code) ? code : -1;
-                var clean = CleanUpdateOutput(full.Substring(0, idx));
-                PostToUi(() => OnUpdateFinished(exit, clean));
-            }
-            catch { }
-        }
 
-        // exit handler (UI thread), fired once the marker + exit code are parsed off the
-        // captured output. On success, completes cleanly; on failure offers Retry, which
-        // restarts the same updater command in the same tab; Cancel completes (the tab closes).
-        void OnUpdateFinished(int exit, string message)
-        {
-            // -1978335189 (0x8A15002B): WinGet found no applicable upgrade; the wording below is a fallback.
-            var ok = exit == 0 || exit == -1978335189;
-            if (!ok && !string.IsNullOrWhiteSpace(message))
-            {
-                var ml = message.ToLowerInvariant();
-                if (ml.Contains("up to date") || ml.Contains("no newer") || ml.Contains("no available upgrade") ||
-                    ml.Contains("already the latest") || ml.Contains("already up-to-date")) ok = true;
-            }
-            if (ok)
-            {
-                System.Windows.Forms.MessageBox.Show(string.IsNullOrWhiteSpace(message) ? "Claude Code is up to date." : message,
-                    "Claude Update", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-                CompleteUpdate();
-            }
-            else
-            {
-                var cmd = _updatePtyCommand ?? "";
-                string hint;
-                if (cmd.IndexOf("install.ps1", StringComparison.OrdinalIgnoreCase) >= 0)
-                    hint = "The native install did not complete -- often a locked-down PowerShell execution policy, a blocked download, or no network. ";
-                else if (cmd.IndexOf("claude update", StringComparison.OrdinalIgnoreCase) >= 0)
-                    hint = "`claude update` did not complete -- the message above may say it is managed by a package manager (use the package-manager option) or is already current. ";
-                else hint = "This often means a Claude window is still running. ";
-                var text = "The update did not complete (exit code " + exit + ").";
-                if (!string.IsNullOrWhiteSpace(message)) text += "\r\n\r\n" + message;
-                text += "\r\n\r\n" + hint + "Retry?";
-                var res = System.Windows.Forms.MessageBox.Show(text, "Claude Update",
-                    System.Windows.Forms.MessageBoxButtons.RetryCancel, System.Windows.Forms.MessageBoxIcon.Warning);
-                if (res == System.Windows.Forms.DialogResult.Retry && _updateTab != null)
-                {
-                    try { _updateTab.Pty?.Dispose(); } catch { }
-                    _updateTab.Pty = null;
-                    WriteToView(_updateTab.View, Encoding.UTF8.GetBytes("\r\n--- retrying update ---\r\n"));   // keep prior failure output above
-                    StartUpdatePty(_updateTab);
-                    return;
-                }
-                CompleteUpdate();
-            }
-        }
 
         // success path, retry-declined, or tab X: dispose the updater pty, remove the tab,
         // then reopen every session that was open before the update started.

@@ -17,87 +17,9 @@ namespace ClaudeSpeak;
 
 public partial class ClaudeSpeakControl : UserControl
 {
-    private static string? FolderTag(string? workDir)
-    {
-        if (string.IsNullOrWhiteSpace(workDir)) return "";
-        try { return new DirectoryInfo(workDir!.TrimEnd('\\', '/')).Name; }
-        catch { return workDir; }
-    }
 
-    /// <summary>
-    /// Themes the bottom tab strip (dark background, blue underline on the selected tab) and wraps
-    /// the tabs in a horizontally-scrolling panel with ‹› chevrons pinned to the panel edges
-    /// (visible only when there's overflow).
-    /// </summary>
-    private static void StyleBottomTabs(TabControl tabs)
-    {
-        try
-        {
-            // Keep at least the viewport width so the tabs fill it; wide tabs overflow and the chevrons show.
-            var f = new FrameworkElementFactory(typeof(TabStripPanel));
-            f.SetBinding(FrameworkElement.MinWidthProperty,
-                new System.Windows.Data.Binding("ViewportWidth") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.FindAncestor, typeof(ScrollViewer), 1) });
-            var isp = new ItemsPanelTemplate(f);
-            isp.Seal();
-            tabs.ItemsPanel = isp;
 
-            // Scrollable strip: a left button dock, ‹› chevrons on the right, the tabs in between.
-            // MinHeight keeps the strip the same height even when its tabs are short.
-            const string tpl = @"<ControlTemplate TargetType=""TabControl"" xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"">
-  <Grid Background=""#FF1B1B1B"">
-    <Grid.Resources>
-      <Style x:Key=""arrowBtn"" TargetType=""RepeatButton"">
-        <Setter Property=""Width"" Value=""22""/>
-        <Setter Property=""Background"" Value=""#FF1B1B1B""/>
-        <Setter Property=""Foreground"" Value=""#FFCCCCCC""/>
-        <Setter Property=""Cursor"" Value=""Hand""/>
-        <Setter Property=""FontSize"" Value=""16""/>
-        <Setter Property=""Template"">
-          <Setter.Value>
-            <ControlTemplate TargetType=""RepeatButton"">
-              <Border x:Name=""abd"" Background=""{TemplateBinding Background}"">
-                <ContentPresenter HorizontalAlignment=""Center"" VerticalAlignment=""Center""/>
-              </Border>
-              <ControlTemplate.Triggers>
-                <Trigger Property=""IsMouseOver"" Value=""True"">
-                  <Setter TargetName=""abd"" Property=""Background"" Value=""#FF2A2A2A""/>
-                </Trigger>
-                <Trigger Property=""IsEnabled"" Value=""False"">
-                  <Setter Property=""Opacity"" Value=""0.3""/>
-                </Trigger>
-              </ControlTemplate.Triggers>
-            </ControlTemplate>
-          </Setter.Value>
-        </Setter>
-      </Style>
-    </Grid.Resources>
-    <Grid.RowDefinitions>
-      <RowDefinition Height=""Auto""/>
-      <RowDefinition Height=""*""/>
-    </Grid.RowDefinitions>
-    <DockPanel Grid.Row=""0"" LastChildFill=""True"" MinHeight=""34"">
-      <StackPanel x:Name=""PART_LeftButtons"" DockPanel.Dock=""Left"" Orientation=""Horizontal"" VerticalAlignment=""Stretch""/>
-      <RepeatButton x:Name=""PART_ScrollRight"" DockPanel.Dock=""Right"" Style=""{StaticResource arrowBtn}"" Content=""&#x203A;""/>
-      <RepeatButton x:Name=""PART_ScrollLeft"" DockPanel.Dock=""Right"" Style=""{StaticResource arrowBtn}"" Content=""&#x2039;""/>
-      <ScrollViewer x:Name=""PART_TabScroll"" HorizontalScrollBarVisibility=""Hidden"" VerticalScrollBarVisibility=""Disabled"">
-        <ItemsPresenter/>
-      </ScrollViewer>
-    </DockPanel>
-    <Border Grid.Row=""1"" Background=""#FF1E1E1E"">
-      <ContentPresenter ContentSource=""SelectedContent""/>
-    </Border>
-  </Grid>
-</ControlTemplate>";
-            tabs.Template = (ControlTemplate)System.Windows.Markup.XamlReader.Parse(tpl);
-            tabs.Loaded += (s, e) => WireTabScroll(tabs);
-
-            // Tab item style: blue underline on the selected tab, hover highlight.
-            const string ips = @"<Style TargetType=""TabItem"" xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml""><Setter Property=""Foreground"" Value=""#FFDDDDDD""/><Setter Property=""HorizontalContentAlignment"" Value=""Stretch""/><Setter Property=""Template""><Setter.Value><ControlTemplate TargetType=""TabItem""><Border x:Name=""bd"" BorderThickness=""0,0,0,2"" BorderBrush=""Transparent"" Background=""#FF1B1B1B""><ContentPresenter ContentSource=""Header"" HorizontalAlignment=""Center"" VerticalAlignment=""Center"" Margin=""4,8""/></Border><ControlTemplate.Triggers><Trigger Property=""IsSelected"" Value=""True""><Setter TargetName=""bd"" Property=""BorderBrush"" Value=""#FF0A84FF""/><Setter TargetName=""bd"" Property=""Background"" Value=""#FF252526""/></Trigger><Trigger Property=""IsMouseOver"" Value=""True""><Setter TargetName=""bd"" Property=""Background"" Value=""#FF2A2A2A""/></Trigger></ControlTemplate.Triggers></ControlTemplate></Setter.Value></Setter></Style>";
-            tabs.ItemContainerStyle = (Style)System.Windows.Markup.XamlReader.Parse(ips);
-        }
-        catch {}
-    }
-
+    // Hook the template's scroll buttons and the mouse wheel; disable an arrow at its end.
     private static void WireTabScroll(TabControl tabs)
     {
         try
@@ -143,21 +65,6 @@ public partial class ClaudeSpeakControl : UserControl
         catch { }
     }
 
-    private FrameworkElement MakeBottomBarIcon(string pathData, string tip, Action onClick, bool stroke = false)
-    {
-        // stroke=true draws stroke-only icons with thick round-capped strokes
-        // so they read as a line drawing rather than a sparse dot.
-        var path = new System.Windows.Shapes.Path { Data = Geometry.Parse(pathData), Stretch = Stretch.Uniform };
-        if (stroke) { path.Stroke = Brushes.Gray; path.StrokeThickness = 34; path.StrokeLineJoin = PenLineJoin.Round; path.StrokeStartLineCap = path.StrokeEndLineCap = PenLineCap.Round; }
-        else path.Fill = Brushes.Gray;
-        var vb = new Viewbox { Width = 18, Height = 18, Child = path };
-        var border = new Border { Child = vb, Background = Brushes.Transparent, Padding = new Thickness(9, 6, 9, 6), Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Stretch, ToolTip = tip };
-        Action<Brush> tint = b => { if (stroke) path.Stroke = b; else path.Fill = b; };
-        border.MouseLeftButtonUp += (s, e) => { e.Handled = true; onClick(); };
-        border.MouseEnter += (s, e) => tint(Brushes.White);
-        border.MouseLeave += (s, e) => tint(Brushes.Gray);
-        return border;
-    }
 
     // ---------- Host-side drawer triggers (mirror of the web SESSIONS / NEW buttons) --
     // Fire the same hooks the web buttons do, on the ACTIVE terminal.
@@ -167,13 +74,8 @@ public partial class ClaudeSpeakControl : UserControl
         if (view?.CoreWebView2 != null) view.CoreWebView2.ExecuteScriptAsync("window.openSessionsDrawer && window.openSessionsDrawer()");
     }
 
-    private void OpenNewSessionHost()
-    {
-        var view = ActiveTermView();
-        if (view?.CoreWebView2 == null) view = termWeb;
-        OpenSessionSettings(view, "", false, null, 0, true, "Claude " + (_extraTerms.Count + 2));
-    }
 
+    // One-time async initialization; a failure is logged and allows another attempt.
     private async System.Threading.Tasks.Task OnLoadedAsync()
     {
         if (_initialized) return;
@@ -203,6 +105,7 @@ public partial class ClaudeSpeakControl : UserControl
         }).FileAndForget("claudespeak/postToUi");
     }
 
+    // ---- SMTP (email a bug report) -----------------------------------------
     private static string SmtpDir() =>
         System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "ClaudeSpeak");
     private static string SmtpJsonPath() => System.IO.Path.Combine(SmtpDir(), "smtp.json");
@@ -219,49 +122,7 @@ public partial class ClaudeSpeakControl : UserControl
         catch { return null; }
     }
 
-    private static SmtpConfig? LoadSmtpConfig()
-    {
-        try
-        {
-            var json = SmtpJsonPath();
-            var dat = SmtpDatPath();
-            if (System.IO.File.Exists(json))
-            {
-                try
-                {
-                    var enc = Protect(System.IO.File.ReadAllBytes(json));
-                    if (enc != null) { System.IO.Directory.CreateDirectory(SmtpDir()); System.IO.File.WriteAllBytes(dat, enc); }
-                    try { System.IO.File.Delete(json); } catch { }
-                }
-                catch { }
-            }
-            if (!System.IO.File.Exists(dat)) return null;
-            var decrypted = Unprotect(System.IO.File.ReadAllBytes(dat));
-            if (decrypted == null) return null;
-            var cfg = System.Text.Json.JsonSerializer.Deserialize<SmtpConfig>(System.Text.Encoding.UTF8.GetString(decrypted), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            if (cfg == null || string.IsNullOrWhiteSpace(cfg.host) || string.IsNullOrWhiteSpace(cfg.to)) return null;
-            if (string.IsNullOrWhiteSpace(cfg.@from)) cfg.@from = string.IsNullOrWhiteSpace(cfg.user) ? cfg.to! : cfg.user!;
-            return cfg;
-        }
-        catch { return null; }
-    }
 
-    private static void WriteSmtpSample()
-    {
-        try
-        {
-            System.IO.Directory.CreateDirectory(SmtpDir());
-            var sample = System.IO.Path.Combine(SmtpDir(), "smtp.sample.json");
-            if (!System.IO.File.Exists(sample))
-            {
-                System.IO.File.WriteAllText(sample, System.Text.Json.JsonSerializer.Serialize(
-                    new SmtpConfig { host = "smtp.yourserver.com", port = 587, ssl = true, user = "user@yourdomain.com",
-                                     password = "", @from = "no-reply@selsanex.com", to = "info@selsanex.com" },
-                    new JsonSerializerOptions { WriteIndented = true }));
-            }
-        }
-        catch { }
-    }
 
     /// <summary>Submit a bug report / feature request over SMTP (config-driven; bug reports can attach the
     /// session text files). Delivery failures are non-blocking — the web form just shows status.</summary>
@@ -377,22 +238,9 @@ public partial class ClaudeSpeakControl : UserControl
         return _menuApplyAll ? _menuGlobal : (overrideState ?? _menuGlobal);
     }
 
-    private List<object> BuildMenuCommands(MenuState state, string workDir)
-    {
-        var byKey = new Dictionary<string, string>();   // key -> label
-        var keys = new List<string>();
-        void add(string key, string label) { if (!byKey.ContainsKey(key)) { byKey[key] = label; keys.Add(key); } }
-        foreach (var k in MenuBuiltins) add(k, Titleize(k));
-        foreach (var c in DiscoverCustomCommands(workDir)) add(c.key, c.label);
 
-        var rank = new Dictionary<string, int>();
-        for (int i = 0; i < state.order.Count; i++) if (!rank.ContainsKey(state.order[i])) rank[state.order[i]] = i;
-        keys.Sort((a, b) => rank.TryGetValue(a, out var ra) ? (rank.TryGetValue(b, out var rb) ? ra.CompareTo(rb) : -1)
-                          : rank.ContainsKey(b) ? 1 : string.Compare(a, b, StringComparison.OrdinalIgnoreCase));
-
-        return keys.Select(k => (object)new { key = k, label = byKey[k] }).ToList();
-    }
-
+    // Custom commands from the user-global ~/.claude/commands and from .claude/commands under
+    // the given folder (or the resolved working folder), named by relative path with ':'.
     private IEnumerable<(string key, string label)> DiscoverCustomCommands(string workDir)
     {
         var roots = new List<string> { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "commands") };
