@@ -477,5 +477,22 @@ namespace ClaudeSpeak
         {
             FinalizeSttAsync(false);
         }
+
+        // Ends the request BeginSttRecord began: the space that started Claude's recording stops
+        // it; with submit, Enter sends the dictated prompt, else it stays in the input box.
+        async System.Threading.Tasks.Task FinalizeSttAsync(bool submit)
+        {
+            if (!_sttRecording) return;
+            _sttRecording = false;
+            StopSttPolling();
+            string text = _lastSttMirror;
+            _lastSttMirror = "";
+            try { _sttActivePty?.Write(" "); } catch { }
+            SttLogUpsert(text);
+            if (!submit) return;
+            await System.Threading.Tasks.Task.Delay(300);
+            try { _sttActivePty?.Write("\r"); } catch { }
+            PushStt("window.sttAutoSubmit", _sttKey, text);
+        }
     }
 }

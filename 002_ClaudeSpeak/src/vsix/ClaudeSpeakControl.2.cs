@@ -298,5 +298,71 @@ namespace ClaudeSpeak
             }
             catch { }
         }
+
+        // The mic button: Windows dictation, or Claude's own voice input in the active terminal.
+        void SetMic(bool on)
+        {
+            if (_cfgSttMethod == "claude") { if (on) StartSttClaude(); else StopSttClaude(); }
+            else { if (on) StartStt(); else StopStt(); }
+        }
+
+        void OnTabSelected(string name) => ShowCodeTerminal(name == "code");
+
+        void OnSpeakingChanged(string sid)
+        {
+            SetSpeakingBadge(sid);
+            if (!string.IsNullOrEmpty(sid) && SwitchToSpeakerFor(sid)) SwitchToTrackedSession(sid);
+        }
+
+        // Unsent text in the Speak composer holds the switch until the draft is gone (speakDraft).
+        void SwitchToTrackedSession(string sid)
+        {
+            if (_speakHasDraft) { _deferredSwitchSid = sid; return; }
+            SelectSessionTab(sid);
+        }
+
+        // Types /model into every running terminal that has no model of its own.
+        async Task ApplyModelAsync(string model)
+        {
+            var ptys = new System.Collections.Generic.List<ConPtySession>();
+            if (_pty != null && string.IsNullOrEmpty(_mainModelOverride)) ptys.Add(_pty);
+            foreach (var t in _extraTerms) if (t.Pty != null && !t.IsUpdate && string.IsNullOrEmpty(t.Model)) ptys.Add(t.Pty);
+            foreach (var p in ptys)
+            {
+                try { p.Write(Esc.ToString()); await Task.Delay(120); p.Write("/model " + model + "\r"); } catch { }
+            }
+        }
+
+        // The work folder decides the custom commands; the main terminal starts (or restarts) on this config.
+        Task ApplyClaudeConfigLayoutAsync(bool restart)
+        {
+            PushCmdMenuAll();
+            if (restart && _pty != null) RestartPty(); else MaybeStartPty();
+            return Task.CompletedTask;
+        }
+
+        void OpenFilesInCodeTerm(string[] paths)
+        {
+            foreach (var p in paths)
+            {
+                if (_cfgOpenFilesIn == "vscode") RunCode("code \"" + p + "\"");
+                else if (_cfgOpenFilesIn == "ide" && OpenInHostEditor != null) OpenInHostEditor(p);
+                else _ = AddFileTabAsync(p);
+            }
+        }
+
+        // Answers the page's fileContent: an image as a data: URL, any other file as text.
+        void ReadFileContents(string[] paths)
+        {
+            foreach (var p in paths)
+            {
+                if (!File.Exists(p)) continue;
+                bool image = IsImageFile(p);
+                string content = image ? "data:" + ImageMime(p) + ";base64," + Convert.ToBase64String(File.ReadAllBytes(p)) : File.ReadAllText(p);
+                string js = JsonSerializer.Serialize(new { path = p, content, lang = LangFromExt(p), image });
+                if (web?.CoreWebView2 != null)
+                    web.CoreWebView2.ExecuteScriptAsync("window.fileContent && window.fileContent(" + js + ")");
+            }
+        }
     }
 }

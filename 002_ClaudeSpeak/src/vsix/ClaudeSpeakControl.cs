@@ -335,6 +335,11 @@ namespace ClaudeSpeak {
             }
             RunOnUi(() => CreateNewSession(sname, sTermType, sModel, newSk ? "--dangerously-skip-permissions" : null, sdir, pend, applyOv));
         }
+        // A new session tab; EnsureSession applies pending once its session id arrives.
+        void CreateNewSession(string name, string termType, string model, string extraArgs, string workDir, SessSet pending, bool applyOverride) {
+            AddRecentFolder(workDir);
+            AddTerminalTab(name, "", workDir, termType, model, applyOverride, extraArgs == "--dangerously-skip-permissions", pending);
+        }
         void FlushNewSessionOverrides(string sid) {
             if (!_sessSettings.TryGetValue(sid, out var v)) return;
             PushSessionAutoSwitch(sid);
