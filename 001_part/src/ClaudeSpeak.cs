@@ -20,7 +20,6 @@ namespace ClaudeSpeak
     public partial class ClaudeSpeakControl : UserControl
     {
 
-
         void RemoveHistory(string sid, string id)
         {
             if (string.IsNullOrEmpty(sid)) sid = _sessionId;
@@ -29,7 +28,6 @@ namespace ClaudeSpeak
             var list = ReadHist(f); list.RemoveAll(e => e.id == id);
             WriteHist(f, list); PushHistory();
         }
-
 
         static string SafeRead(string path)
         {
@@ -46,7 +44,6 @@ namespace ClaudeSpeak
             }
             return "";
         }
-
 
         async Task SpeakAsync(string text, string session)
         {

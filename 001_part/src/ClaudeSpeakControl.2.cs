@@ -115,8 +115,6 @@ namespace ClaudeSpeak
             catch { }
         }
 
-
-
         FrameworkElement MakeBottomBarIcon(string pathData, string tip, Action onClick, bool stroke = false)
         {
             // Filled glyph, or a round-pen outline when stroke is set.
@@ -141,7 +139,6 @@ namespace ClaudeSpeak
             return pad;
         }
 
-
         // Opens the session settings for a new "Claude N" tab, from the active terminal's view
         // (or the main terminal's view when the active one isn't ready).
         void OpenNewSessionHost()
@@ -151,9 +148,6 @@ namespace ClaudeSpeak
             OpenSessionSettings(v, "", false, null, 0, true,
                 "Claude " + (_extraTerms.Count + 2));
         }
-
-
-
 
         // Load config from smtp.dat, migrating a legacy plaintext smtp.json (encrypt + delete).
         static SmtpConfig LoadSmtpConfig()
@@ -202,8 +196,6 @@ namespace ClaudeSpeak
             catch { }
         }
 
-
-
         // Full command list: the built-ins, then the discovered custom commands, sorted by the
         // saved order with the rest by label A→Z.
         List<object> BuildMenuCommands(MenuState state, string workDir)
@@ -219,7 +211,6 @@ namespace ClaudeSpeak
             keys.Sort((a, b) => { bool ai = rank.TryGetValue(a, out var ra), bi = rank.TryGetValue(b, out var rb); if (ai && bi) return ra.CompareTo(rb); if (ai) return -1; if (bi) return 1; return string.Compare(byKey[a], byKey[b], StringComparison.OrdinalIgnoreCase); });
             return keys.Select(k => (object)new { key = k, label = (byKey.TryGetValue(k, out var l) ? l : k) }).ToList();
         }
-
 
     }
 }

@@ -170,8 +170,6 @@ namespace ClaudeSpeak
             catch { }
         }
 
-
-
         // ── Session resume helpers ──────────────────────────────────────────────────
         /// <summary>Path of this terminal's hook state file, or "" when scoped mode is inactive.</summary>
         private string HookStatePath(string sid)
@@ -215,7 +213,6 @@ namespace ClaudeSpeak
             }
             catch { return ""; }
         }
-
 
         /// <summary>On a RESUME, seed the hook with the current last reply and its
         /// sanitised form so the first time it fires it never re-SPEAKS a reply from
@@ -264,8 +261,6 @@ namespace ClaudeSpeak
             return fast.Length > 0 ? fast.ToString() : "host";
         }
 
-
-
         // CLI fragment shared by claude and powershell+claude terminal types. preferResumeId
         // (or _forceResumeMain, set by RelaunchMain) resumes this session's own id whenever one
         // exists; otherwise the auto-load setting adds --continue (most recent).
@@ -313,7 +308,6 @@ namespace ClaudeSpeak
             _forceResumeMain = false;
         }
 
-
         // How is the claude on PATH installed? Reads `where claude` so it detects WinGet/npm
         // wherever they landed (path-based, not assumed). "native" = already our build.
         // "conflict" = more than one manager, where `claude update` is package-manager aware
@@ -355,8 +349,6 @@ namespace ClaudeSpeak
             foreach (var k in present) return (k, found);
             return ("unknown", found);
         }
-
-
 
         /// <summary>Spawns the update command (`claude update`, a package-manager update or the
         /// native migration) in the update tab's own ConPTY session, streaming live output to the

@@ -256,8 +256,6 @@ exit 0
             }
         }
 
-
-
         // Initializes the WebView2 with up to 5 attempts; from the second failure on, each retry
         // uses a fresh timestamped per-host data dir.
         private async System.Threading.Tasks.Task EnsureWebViewAsync(Microsoft.Web.WebView2.Wpf.WebView2CompositionControl wv)
@@ -352,7 +350,6 @@ exit 0
 
         private readonly List<string[]> _histBuffer = new List<string[]>();
         private readonly Queue<TermInfo> _pendingInstances = new Queue<TermInfo>();
-
 
         /// <summary>Shows or hides every embedded web view; the empty view only while no session tab exists.</summary>
         public void SetWebViewsVisible(bool visible)

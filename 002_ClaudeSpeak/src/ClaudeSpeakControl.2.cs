@@ -450,10 +450,6 @@ namespace ClaudeSpeak
             catch { }
         }
 
-
-
-
-
         // The first tab is one of two hosts for the SAME single terminal: the
         // classic control (in XAML) when a session Claude exists, else an empty
         // tab that runs the same web UI with the session drawer open.
@@ -464,8 +460,6 @@ namespace ClaudeSpeak
             if (!HasSessionTabs() && _emptyReady) return _emptyView; // session empty-state has its own terminal view
             return termWeb;
         }
-
-
 
     }
 }

@@ -537,7 +537,6 @@ namespace ClaudeSpeak
             PushActiveSession();
         }
 
-
         private void ClearHistory(string sid, string dir)
         {
             try

@@ -38,7 +38,6 @@ namespace ClaudeSpeak
         private readonly WebView2CompositionControl web = new WebView2CompositionControl();          // file editor
         private readonly WebView2CompositionControl termWeb = new WebView2CompositionControl();       // Claude terminal (main tab)
 
-
         public ClaudeSpeakControl()
         {
             _uiPosts = ThreadHelper.JoinableTaskContext.CreateCollection();

@@ -21,7 +21,6 @@ namespace ClaudeSpeak
     public partial class ClaudeSpeakControl : UserControl
     {
 
-
         // Prefix the spoken turn with its session's name ONLY when several sessions load at once AND TWO
         // OR MORE of them speak with the same voice — so the user can tell those apart by ear. Unique
         // voices need no prefix, and with one session open (or none) loaded nothing extra is spoken.

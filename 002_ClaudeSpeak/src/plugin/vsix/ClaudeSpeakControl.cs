@@ -85,8 +85,6 @@ namespace ClaudeSpeak
             return list;
         }
 
-
-
         // Host font size (px) passed in; null = inherit.
         public int? HostFontPx { get; set; }
         // Other host capabilities (e.g. opening a file in the IDE editor instead of VS Code).
@@ -146,9 +144,6 @@ namespace ClaudeSpeak
             }
             catch { }
         }
-
-
-
 
         // Extra-tab equivalent of RelaunchMain: same idea, scoped to one terminal tab and
         // its own ResumeId.
@@ -244,7 +239,6 @@ namespace ClaudeSpeak
             "} else { Write-Host 'The native install did not complete; your existing install is unchanged.'; $c=1 }; " +
             "Write-Host ('__CSPK_UPD_EXIT__:' + $c)";
 
-
         TabItem FindUpdateTabItem()
         {
             foreach (var o in _bottomTabs.Items)
@@ -267,9 +261,6 @@ namespace ClaudeSpeak
             UpdateEmptyState();
             InitExtraTerminalAsync(info);
         }
-
-
-
 
         // success path, retry-declined, or tab X: dispose the updater pty, remove the tab,
         // then reopen every session that was open before the update started.

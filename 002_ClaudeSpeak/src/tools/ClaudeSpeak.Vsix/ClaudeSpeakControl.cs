@@ -18,7 +18,6 @@ namespace ClaudeSpeak;
 public partial class ClaudeSpeakControl : UserControl
 {
 
-
     // Hook the template's scroll buttons and the mouse wheel; disable an arrow at its end.
     private static void WireTabScroll(TabControl tabs)
     {
@@ -65,7 +64,6 @@ public partial class ClaudeSpeakControl : UserControl
         catch { }
     }
 
-
     // ---------- Host-side drawer triggers (mirror of the web SESSIONS / NEW buttons) --
     // Fire the same hooks the web buttons do, on the ACTIVE terminal.
     private void OpenSessionsDrawerHost()
@@ -73,7 +71,6 @@ public partial class ClaudeSpeakControl : UserControl
         var view = ActiveTermView();
         if (view?.CoreWebView2 != null) view.CoreWebView2.ExecuteScriptAsync("window.openSessionsDrawer && window.openSessionsDrawer()");
     }
-
 
     // One-time async initialization; a failure is logged and allows another attempt.
     private async System.Threading.Tasks.Task OnLoadedAsync()
@@ -121,8 +118,6 @@ public partial class ClaudeSpeakControl : UserControl
         try { return System.Security.Cryptography.ProtectedData.Unprotect(data, null, System.Security.Cryptography.DataProtectionScope.CurrentUser); }
         catch { return null; }
     }
-
-
 
     /// <summary>Submit a bug report / feature request over SMTP (config-driven; bug reports can attach the
     /// session text files). Delivery failures are non-blocking — the web form just shows status.</summary>
@@ -237,7 +232,6 @@ public partial class ClaudeSpeakControl : UserControl
         EnsureMenuLoaded();
         return _menuApplyAll ? _menuGlobal : (overrideState ?? _menuGlobal);
     }
-
 
     // Custom commands from the user-global ~/.claude/commands and from .claude/commands under
     // the given folder (or the resolved working folder), named by relative path with ':'.
