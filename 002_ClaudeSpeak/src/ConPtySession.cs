@@ -41,6 +41,7 @@ namespace ClaudeSpeak
 
             var si = new StartupInfoEx();
             si.StartupInfo.cb = Marshal.SizeOf<StartupInfoEx>();
+            si.StartupInfo.dwFlags = STARTF_USESTDHANDLES;   // no std handles of ours: the console's own
             si.lpAttributeList = _attrList;
             string cwd = string.IsNullOrEmpty(workingDirectory) ? null : workingDirectory;
             if (!CreateProcessW(null, new StringBuilder(commandLine), IntPtr.Zero, IntPtr.Zero, false,
@@ -106,6 +107,7 @@ namespace ClaudeSpeak
 
         private const int PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = 0x00020016;
         private const uint EXTENDED_STARTUPINFO_PRESENT = 0x00080000;
+        private const int STARTF_USESTDHANDLES = 0x00000100;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct Coord { public short X; public short Y; }
