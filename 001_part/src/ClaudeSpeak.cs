@@ -62,7 +62,7 @@ namespace ClaudeSpeak
         string VoiceFor(string sid)
         {
             if (string.IsNullOrEmpty(sid) || !_sessSettings.TryGetValue(sid, out var S)) return "";
-            return S.voice;
+            return S.listenOverride ? S.voice : "";
         }
     }
 }

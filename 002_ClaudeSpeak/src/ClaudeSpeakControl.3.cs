@@ -568,7 +568,7 @@ namespace ClaudeSpeak
             var tabs = new List<object>();
             foreach (var (sid, name) in LoadedSessions())
             {
-                string voice = _sessSettings.TryGetValue(sid, out var ss) ? ss.voice : "";
+                string voice = _sessSettings.TryGetValue(sid, out var ss) && ss.listenOverride ? ss.voice : "";
                 var history = ReadHist(HistoryFile(sid));
                 bool hasReceived = false;
                 foreach (var hh in history) if (hh.dir == "received" && !string.IsNullOrWhiteSpace(hh.text)) { hasReceived = true; break; }

@@ -76,7 +76,8 @@ namespace ClaudeSpeak
 
         public void Write(string text)
         {
-            if (_input == null || string.IsNullOrEmpty(text)) return;
+            // A late write to a closed tab's session does nothing.
+            if (_disposed != 0 || _input == null || string.IsNullOrEmpty(text)) return;
             var b = Encoding.UTF8.GetBytes(text);
             _input.Write(b, 0, b.Length);
             _input.Flush();
@@ -84,7 +85,7 @@ namespace ClaudeSpeak
 
         public void Resize(short cols, short rows)
         {
-            if (_hpc == IntPtr.Zero) return;
+            if (_disposed != 0 || _hpc == IntPtr.Zero) return;   // the handle is freed on Dispose
             int hr = ResizePseudoConsole(_hpc, new Coord { X = Math.Max((short)1, cols), Y = Math.Max((short)1, rows) });
             Marshal.ThrowExceptionForHR(hr);
         }

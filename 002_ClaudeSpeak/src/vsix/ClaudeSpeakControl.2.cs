@@ -301,8 +301,9 @@ namespace ClaudeSpeak
         // The mic button: Windows dictation, or Claude's own voice input in the active terminal.
         void SetMic(bool on)
         {
-            if (_cfgSttMethod == "claude") { if (on) StartSttClaude(); else StopSttClaude(); }
-            else { if (on) StartStt(); else StopStt(); }
+            // Off stops both: the method may have changed while the mic was on.
+            if (!on) { StopStt(); StopSttClaude(); }
+            else if (_cfgSttMethod == "claude") StartSttClaude(); else StartStt();
         }
 
         void OnTabSelected(string name) => ShowCodeTerminal(name == "code");
@@ -310,13 +311,14 @@ namespace ClaudeSpeak
         void OnSpeakingChanged(string sid)
         {
             SetSpeakingBadge(sid);
-            if (!string.IsNullOrEmpty(sid) && SwitchToSpeakerFor(sid)) SwitchToTrackedSession(sid);
+            if (string.IsNullOrEmpty(sid) || !SwitchToSpeakerFor(sid)) return;
+            // Unsent text in the Speak composer holds the switch until the draft is gone (speakDraft).
+            if (_speakHasDraft) _deferredSwitchSid = sid; else SwitchToTrackedSession(sid);
         }
 
-        // Unsent text in the Speak composer holds the switch until the draft is gone (speakDraft).
         void SwitchToTrackedSession(string sid)
         {
-            if (_speakHasDraft) { _deferredSwitchSid = sid; return; }
+            _deferredSwitchSid = "";
             SelectSessionTab(sid);
         }
 
@@ -332,10 +334,12 @@ namespace ClaudeSpeak
             }
         }
 
-        // The work folder decides the custom commands; the main terminal starts (or restarts) on this config.
+        // The work folder decides the custom commands; the main terminal starts (or restarts) on this
+        // config, unless the user closed it.
         Task ApplyClaudeConfigLayoutAsync(bool restart)
         {
             PushCmdMenuAll();
+            if (_mainTabClosed) return Task.CompletedTask;
             if (restart && _pty != null) RestartPty(); else MaybeStartPty();
             return Task.CompletedTask;
         }

@@ -271,7 +271,7 @@ namespace ClaudeSpeak {
             } else relaunch = false;
             RunOnUi(() => {
                 if (!relaunch) return;
-                if (isMain) { RestartPty(); return; }
+                if (isMain) { RelaunchMain(); return; }
                 if (info != null) RelaunchExtra(info);
             });
         }
@@ -338,7 +338,8 @@ namespace ClaudeSpeak {
         // A new session tab; EnsureSession applies pending once its session id arrives.
         void CreateNewSession(string name, string termType, string model, string extraArgs, string workDir, SessSet pending, bool applyOverride) {
             AddRecentFolder(workDir);
-            AddTerminalTab(name, "", workDir, termType, model, applyOverride, extraArgs == "--dangerously-skip-permissions", pending);
+            // Without its own Claude settings the tab follows the global terminal type and model.
+            AddTerminalTab(name, "", workDir, applyOverride ? termType : "", applyOverride ? model : "", applyOverride, extraArgs == "--dangerously-skip-permissions", pending);
         }
         void FlushNewSessionOverrides(string sid) {
             if (!_sessSettings.TryGetValue(sid, out var v)) return;
