@@ -34,13 +34,21 @@ const clear = p => p.evaluate(() => { posted.length = 0; });
 
 test('speak: replies are read in turn, with the session voice and name, and the entry marked', async () => {
   const p = await open('speak.html');
-  await p.evaluate(() => {
-    loadHistoryData([{ sid: 's1', name: 'One', voice: '', entries: [] }, { sid: 's2', name: 'Two', voice: 'George', entries: [] }]);
+  // The host's order: each reply is pushed into history, then speakText reads it. s2's reply reaches
+  // history only with the next push, so the page adds it once and the push replaces that copy.
+  const marks = await p.evaluate(() => {
+    const log = () => [...document.querySelectorAll('#log .entry')].map(d => d.dataset.id + ' ' + d.style.background);
+    const push = s2 => loadHistoryData([{ sid: 's1', name: 'One', voice: '', entries: [{ id: 'h1', dir: 'received', text: 'First reply' }] },
+      { sid: 's2', name: 'Two', voice: 'George', entries: s2 }]);
+    push([]);
     setActiveSession('s1');
     speakText('First reply', 's1', 'One', '', false);
     speakText('Second reply', 's2', 'Two', 'George', true);
+    const first = log(), added = hist.s2.length;
+    push([{ id: 'h2', dir: 'received', text: 'Second reply' }]);
+    return [first, added, log()];
   });
-  assert.strictEqual(await p.evaluate(() => document.querySelector('#log .entry').style.background), 'rgb(9, 71, 113)');
+  assert.deepStrictEqual(marks, [['h1 rgb(9, 71, 113)'], 1, ['h1 rgb(9, 71, 113)']]);
   await p.waitForTimeout(250);
   assert.deepStrictEqual(await p.evaluate(() => spoken), ['-: First reply', 'George: Two. Second reply']);
   assert.deepStrictEqual((await posted(p, 'speaking')).map(m => m.sid), ['s1', 's2', '']);
@@ -48,13 +56,18 @@ test('speak: replies are read in turn, with the session voice and name, and the 
   await p.close();
 });
 
-test('speak: muted sessions and a switched-off listen are not read', async () => {
+test('speak: mute drops only that session\'s replies, and a switched-off listen stops all', async () => {
   const p = await open('speak.html');
-  await p.evaluate(() => { setSessionMute('s2', true); speakText('Muted', 's2', 'Two', '', false); speakText('Heard', 's1', 'One', '', false); });
-  await p.click('#listen');
-  await p.evaluate(() => speakText('Not heard', 's1', 'One', '', false));
+  await p.evaluate(() => {
+    setSessionMute('s2', true); speakText('Muted', 's2', 'Two', '', false);
+    speakText('M', 's1', 'One', '', false); speakText('T', 's3', 'Three', '', false); setSessionMute('s3', true);
+    speakText('T2', 's4', 'Four', '', false); setSessionMute('s1', true);
+  });
   await p.waitForTimeout(150);
-  assert.deepStrictEqual(await p.evaluate(() => spoken), ['-: Heard', '<cancel>']);
+  await p.click('#listen');
+  await p.evaluate(() => speakText('Not heard', 's4', 'Four', '', false));
+  await p.waitForTimeout(150);
+  assert.deepStrictEqual(await p.evaluate(() => spoken), ['-: M', '<cancel>', '-: T2', '<cancel>']);
   assert.strictEqual((await posted(p, 'uiconfig')).pop().lsnEnable, false);
   await p.close();
 });
