@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Windows.Input;
 using Microsoft.VisualStudio.Shell;
 
 namespace ClaudeSpeak
@@ -14,19 +15,20 @@ namespace ClaudeSpeak
         {
             Caption = "Claude Speak";
             _control = new ClaudeSpeakControl { IsVisualStudioHost = true, OpenInHostEditor = path => VsShellUtilities.OpenDocument(this, path) };
+            _control.PreviewKeyDown += OnPreviewKeyDown;
             Content = _control;
         }
 
-        // Visual Studio keeps these keys from a hosted view; hand them to the focused terminal.
-        protected override bool PreProcessMessage(ref System.Windows.Forms.Message m)
+        // A WebView2 hands its host only the keys it treats as accelerators, raised as PreviewKeyDown;
+        // take the nav keys for the focused terminal before the tab control does (Home/End switch tabs).
+        private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            const int WM_KEYDOWN = 0x0100;
-            int vk = (int)m.WParam.ToInt64();
+            int vk = KeyInterop.VirtualKeyFromKey(e.Key);
             bool nav = (vk >= 0x21 && vk <= 0x28) || vk == 0x09 || vk == 0x0D || vk == 0x1B || vk == 0x08 || vk == 0x2E;
-            if (m.Msg != WM_KEYDOWN || !nav || !_control.IsTerminalInputFocused()) return base.PreProcessMessage(ref m);
-            var keys = System.Windows.Forms.Control.ModifierKeys;
-            _control.DispatchNavKey(vk, keys.HasFlag(System.Windows.Forms.Keys.Shift), keys.HasFlag(System.Windows.Forms.Keys.Control), keys.HasFlag(System.Windows.Forms.Keys.Alt));
-            return true;
+            if (!nav || !_control.IsTerminalInputFocused()) return;
+            var mods = Keyboard.Modifiers;
+            _control.DispatchNavKey(vk, mods.HasFlag(ModifierKeys.Shift), mods.HasFlag(ModifierKeys.Control), mods.HasFlag(ModifierKeys.Alt));
+            e.Handled = true;
         }
 
         protected override void Dispose(bool disposing)
