@@ -161,7 +161,7 @@ namespace ClaudeSpeak
                     {
                         var enc = Protect(File.ReadAllBytes(jsonPath));
                         if (enc != null) { Directory.CreateDirectory(SmtpDir()); File.WriteAllBytes(datPath, enc); }
-                        try { File.Delete(jsonPath); } catch { }   // don't leave a plaintext copy behind
+                        if (enc != null) try { File.Delete(jsonPath); } catch { }   // don't leave a plaintext copy behind
                     }
                     catch { /* keep plaintext readable; retry next call */ }
                 }

@@ -63,7 +63,7 @@ namespace ClaudeSpeak
                     root.TryGetProperty("content", out var c))
                 {
                     var content = c.GetString();
-                    if (content != null) try { File.WriteAllText(path, content); } catch { }
+                    if (content != null) try { File.WriteAllText(path, content); } catch (Exception ex) { MessageBox.Show("Could not save " + path + ":\r\n\r\n" + ex.Message, "Save File", MessageBoxButton.OK, MessageBoxImage.Warning); }
                 }
             }
             catch { }

@@ -379,6 +379,7 @@ namespace ClaudeSpeak
                 while (keep.Count > 0) _pendingInstances.Enqueue(keep.Dequeue());
             }
             _bottomTabs.Items.Remove(tab);
+            try { info.View.Dispose(); } catch { }
             PushHistory(); SaveOpenSessions();
             UpdateEmptyState();
         }
