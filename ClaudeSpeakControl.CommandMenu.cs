@@ -280,7 +280,7 @@ public partial class ClaudeSpeakControl : UserControl
     private void RunMenuCmd(ConPtySession? pty, string cmd)
     {
         if (pty is null || string.IsNullOrWhiteSpace(cmd)) return;
-        try { pty.Write("\x1b"); } catch { }      // dismiss any open overlay
+        try { pty.Write(Esc.ToString()); } catch { }      // dismiss any open overlay
         var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
         t.Tick += (s, e) => { t.Stop(); try { pty.Write(cmd + "\r"); } catch { } };
         t.Start();

@@ -21,7 +21,7 @@ namespace ClaudeSpeak
             if ((DateTime.UtcNow - _lastActivityUtc).TotalSeconds < 90) return;
             _updateAvailable = false; // one attempt per idle window; re-notified on next launch
             if (_nativeUpdateAttempted) return; // never spam the updater subprocess
-            if (DetectClaudeInstall().Item1 != "native") return; // refuse npm/unknown installs
+            if (DetectClaudeInstall().kind != "native") return; // refuse npm/unknown installs
             _nativeUpdateAttempted = true;
             try { Process.Start(new ProcessStartInfo("cmd.exe", "/c claude update")
             {
@@ -578,7 +578,7 @@ namespace ClaudeSpeak
                     if (s.Count > 0)
                     {
                         var syn = new List<HistEntry>();
-                        foreach (var m in s) syn.Add(new HistEntry { id = "tx_" + m.Item2, dir = "received", text = m.Item1, t = m.Item2, key = "" });
+                        foreach (var m in s) syn.Add(new HistEntry { id = "tx_" + m.ms, dir = "received", text = m.text, t = m.ms, key = "" });
                         syn.AddRange(history);
                         history = syn;
                     }

@@ -167,7 +167,7 @@ namespace ClaudeSpeak
         {
             if (_updateTab != null) { _bottomTabs.SelectedItem = FindUpdateTabItem(); return; }
             var install = DetectClaudeInstall();
-            var method = install.Item1; var hits = install.Item2;
+            var method = install.kind; var hits = install.found;
             string shellCmd;
             if (method == "native" || method == "unknown")
             {
@@ -290,7 +290,7 @@ namespace ClaudeSpeak
             var t = raw ?? "";
             // strip ANSI/xterm escape sequences first (OSC title strings \x1b]...\x07|\x1b\, CSI
             // colors \x1b[...), so terminal control codes don't leak through as gibberish.
-            var esc = ((char)0x1B).ToString(); var bel = ((char)0x07).ToString();
+            var esc = Esc.ToString(); var bel = ((char)0x07).ToString();
             t = System.Text.RegularExpressions.Regex.Replace(t, esc + @"\][^" + bel + esc + @"]*(" + bel + "|" + esc + @"\\)", "");
             t = System.Text.RegularExpressions.Regex.Replace(t, esc + @"\[[0-9;?]*[ -/]*[@-~]", "");
             t = t.Replace(esc, "").Replace(bel, "").Replace("\r", "");
