@@ -263,10 +263,10 @@ namespace ClaudeSpeak
             public HashSet<string> enabled = new HashSet<string>();           // shown ones
         }
 
-        private void macro1() { ApplyTermStyleAsync(); }
-        private void macro2() { SendSlashCommandAsync("/login",  true); }
-        private void macro3() { SendSlashCommandAsync("/help",  false); }
-        private void macro4() { SendSlashCommandAsync("/resume",true); }
+        private void ApplyTermStyle() { ApplyTermStyleAsync(); }
+        private void SendLogin() { SendSlashCommandAsync("/login",  true); }
+        private void SendHelp() { SendSlashCommandAsync("/help",  false); }
+        private void SendResume() { SendSlashCommandAsync("/resume",true); }
 
         private void ClearTermHover()
         {
